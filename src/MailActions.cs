@@ -14,6 +14,7 @@ using System.Windows.Forms;
 using Microsoft.Office.Interop.Outlook;
 using Gauntlet.Client;
 using Exception = System.Exception;
+using Application = Microsoft.Office.Interop.Outlook.Application;
 
 namespace Gauntlet.OutlookAddIn {
     internal static class MailActions {
@@ -148,7 +149,7 @@ namespace Gauntlet.OutlookAddIn {
                           "Gauntlet will block this sender for your mailbox and learn from the message. " +
                           (s.Teach ? "If your company allows it, the message is also shared with public spam services (Razor and Pyzor). That cannot be fully undone." : "");
                     break;
-                case ReportKind.Ham:
+                case ReportKind.NotSpam:
                     msg = "Mark " + about + " from " + (from ?? "this sender") + " as NOT spam?\r\n\r\n" +
                           "Gauntlet will allow this sender for your mailbox and learn from the message.";
                     break;
@@ -195,7 +196,7 @@ namespace Gauntlet.OutlookAddIn {
                         ? "Reported. Not blocked: it claims to be from your own company, so Gauntlet judged it by content."
                         : "Reported. " + (r.Listed ?? from) + " is now blocked for your mailbox.");
                     break;
-                case ReportKind.Ham:
+                case ReportKind.NotSpam:
                     lines.Add("Marked as not spam. " + (r.Listed ?? from) + " is now allowed for your mailbox.");
                     break;
                 default:
@@ -211,7 +212,7 @@ namespace Gauntlet.OutlookAddIn {
 
             // Sharing status is never shown for not-spam reports, and any status other than the
             // three named falls through to "not set up".
-            if (kind != ReportKind.Ham && r.Upstream != null)
+            if (kind != ReportKind.NotSpam && r.Upstream != null)
             {
                 var how = r.Upstream.Status;
                 var verb = kind == ReportKind.Undo ? "revoke requested" : "queued";
