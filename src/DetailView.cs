@@ -15,7 +15,7 @@ namespace Gauntlet.OutlookAddIn
         internal readonly TextBox Body = new TextBox
         {
             Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical,
-            BorderStyle = BorderStyle.None, BackColor = SystemColors.Window
+            BorderStyle = BorderStyle.None, BackColor = SystemColors.Window, TabStop = false
         };
 
         public DetailView()

@@ -1,7 +1,8 @@
 /*
  * The user's settings, kept in one JSON file beside the log: %LocalAppData%\Gauntlet\settings.json.
  * The link from the user's Gauntlet page gives Url and Key; until a file names a Url, the default
- * service address is used, so "Get my link" works before linking.
+ * service address is used, so "Get my link" works before linking. DefaultUrl is a placeholder for
+ * the service's public address.
  */
 using System;
 using System.IO;
