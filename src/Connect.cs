@@ -640,6 +640,10 @@ namespace Gauntlet.OutlookAddIn
         /// </summary>
         private bool _trayVisible;
 
+        // Frees the handle that GetHicon makes in UpdateTray; user32 exists on Windows alone.
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr handle);
+
         private void PinTray()
         {
             // Registration with the notification area is not synchronous:
@@ -701,9 +705,11 @@ namespace Gauntlet.OutlookAddIn
                     g.DrawString(text, font, Brushes.White, new RectangleF(0, 0, 32, 32), fmt);
                 IntPtr hicon = bmp.GetHicon();
                 // The old icon is disposed only after the new one is assigned, so the tray never
-                // refers to a disposed icon.
+                // refers to a disposed icon. The tray gets a copy that owns its handle, and the
+                // handle from GetHicon, which no Icon frees, is destroyed here.
                 Icon old = _tray.Icon;
-                _tray.Icon = Icon.FromHandle(hicon);
+                using (Icon drawn = Icon.FromHandle(hicon)) _tray.Icon = (Icon)drawn.Clone();
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT) DestroyIcon(hicon);
                 if (old != null) old.Dispose();
             }
             _tray.Text = held == 1 ? "Gauntlet is holding 1 message for you" : "Gauntlet is holding " + held + " messages for you";
