@@ -60,8 +60,7 @@ namespace Gauntlet.OutlookAddIn
         private Control _ui;
 
         /// <summary>
-        /// The three report buttons, as the same XML fragment that appears inline in both ribbons
-        /// below.
+        /// The three report buttons, the same in both ribbons below.
         /// </summary>
         private const string Buttons = @"
                       <button id='gauntletSpam' label='Report spam' size='large' getImage='GetImage'
@@ -83,16 +82,7 @@ namespace Gauntlet.OutlookAddIn
         private static readonly string ExplorerXml = @"<customUI xmlns='http://schemas.microsoft.com/office/2009/07/customui' onLoad='OnRibbonLoad'>
                 <ribbon><tabs>
                   <tab id='gauntletTab' getLabel='GetTabLabel'>
-                    <group id='gauntletReport' label='Report' getVisible='LinkedVisible'>
-                      <button id='gauntletSpam' label='Report spam' size='large' getImage='GetImage'
-                              screentip='Report spam' supertip='Block this sender for your mailbox, teach Gauntlet from the message, and move it to Junk.'
-                              onAction='OnReportSpam' />
-                      <button id='gauntletHam' label='Not spam' size='large' getImage='GetImage'
-                              screentip='Not spam' supertip='Allow this sender for your mailbox, teach Gauntlet from the message, and move it to the Inbox.'
-                              onAction='OnNotSpam' />
-                      <button id='gauntletUndo' label='Undo report' size='large' imageMso='Undo'
-                              screentip='Undo a spam report' supertip='Unblock the sender, un-teach the message, and ask the public spam services to revoke the report.'
-                              onAction='OnUndoReport' />
+                    <group id='gauntletReport' label='Report' getVisible='LinkedVisible'>" + Buttons + @"
                     </group>
                     <group id='gauntletHeld' label='Held mail' getVisible='LinkedVisible'>
                       <button id='gauntletPane' getLabel='GetPaneLabel' size='large' getImage='GetImage'
@@ -126,16 +116,7 @@ namespace Gauntlet.OutlookAddIn
         private static readonly string InspectorXml = @"<customUI xmlns='http://schemas.microsoft.com/office/2009/07/customui'>
                 <ribbon><tabs>
                   <tab id='gauntletReadTab' label='Gauntlet' getVisible='LinkedVisible'>
-                    <group id='gauntletReadGroup' label='Report'>
-                      <button id='gauntletSpam' label='Report spam' size='large' getImage='GetImage'
-                              screentip='Report spam' supertip='Block this sender for your mailbox, teach Gauntlet from the message, and move it to Junk.'
-                              onAction='OnReportSpam' />
-                      <button id='gauntletHam' label='Not spam' size='large' getImage='GetImage'
-                              screentip='Not spam' supertip='Allow this sender for your mailbox, teach Gauntlet from the message, and move it to the Inbox.'
-                              onAction='OnNotSpam' />
-                      <button id='gauntletUndo' label='Undo report' size='large' imageMso='Undo'
-                              screentip='Undo a spam report' supertip='Unblock the sender, un-teach the message, and ask the public spam services to revoke the report.'
-                              onAction='OnUndoReport' />
+                    <group id='gauntletReadGroup' label='Report'>" + Buttons + @"
                     </group>
                   </tab>
                 </tabs></ribbon>
