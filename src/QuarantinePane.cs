@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using Gauntlet.Client;
-using Exception = System.Exception;
 
 namespace Gauntlet.OutlookAddIn {
     // The hold queue, inside Outlook.
@@ -55,7 +54,7 @@ namespace Gauntlet.OutlookAddIn {
         };
         private readonly ActionButton _release = new ActionButton("Release", Glyph.Release, Color.FromArgb(46, 125, 50), true);
         private readonly ActionButton _allow = new ActionButton("Always allow sender", Glyph.Allow, Color.FromArgb(47, 93, 138), true);
-        private readonly ActionButton _block = new ActionButton("Block sender", Glyph.Block, Color.FromArgb(179, 38, 30), true);
+        private readonly ActionButton _block = new ActionButton("Block sender", Glyph.Block, Look.Danger, true);
         private readonly ActionButton _hide = new ActionButton("Hide", Glyph.Hide, Color.FromArgb(90, 98, 108), false);
         private readonly ActionButton _ask = new ActionButton("Ask admin to allow domain", Glyph.Ask, Color.FromArgb(47, 93, 138), false);
         /// <summary>
@@ -95,18 +94,17 @@ namespace Gauntlet.OutlookAddIn {
             };
             actions.Controls.AddRange(new Control[] { _release, _allow, _block, _hide, _ask });
 
-            var split = _split;
-            split.Panel1.Controls.Add(_list);
-            split.Panel2.Controls.Add(_preview);
+            _split.Panel1.Controls.Add(_list);
+            _split.Panel2.Controls.Add(_preview);
 
             // The status line sits at the top of the remaining space, so it can wrap
             // and grow in a narrow panel without clipping the buttons below it or
             // the bar above it.
             var body = new Panel { Dock = DockStyle.Fill, Padding = new Padding(6) };
             // Docking is laid out from the last-added control back, so bar takes the top edge
-            // first, _status sits under it, actions take the bottom and split fills the rest;
+            // first, _status sits under it, actions take the bottom and _split fills the rest;
             // changing the order of these adds changes the stacking.
-            body.Controls.Add(split);
+            body.Controls.Add(_split);
             body.Controls.Add(actions);
             body.Controls.Add(_status);
             body.Controls.Add(bar);
